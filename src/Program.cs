@@ -179,7 +179,7 @@ namespace M4ClickOnceHelper
                 // must use HKCU\Software\..., not HKLM\Software\Wow6432\...
                 // see https://support.google.com/chrome/a/answer/2972391#perm
                 Registry.SetValue(@"HKEY_CURRENT_USER\" + NativeMessageHostKey + NativeExtensionNamespace,
-                            null, // default
+                            "", // default
                             appManifest);
 
                 // The key name is the exe file name, and Uninstall depends on it to find the same
