@@ -194,8 +194,8 @@ namespace M4ClickOnceHelper
                 Registry.SetValue(uninstallKey, "Publisher", "Ixriren");
                 Registry.SetValue(uninstallKey, "NoModify", 1);
                 Registry.SetValue(uninstallKey, "NoRepair", 1);
-                // The path is not quoted, so a space in the profile path would split the command.
-                Registry.SetValue(uninstallKey, "UninstallString", $"{helperTargetExe} /Uninstall");
+                // The path is quoted, so a space in the profile path does not split the command.
+                Registry.SetValue(uninstallKey, "UninstallString", $"\"{helperTargetExe}\" /Uninstall");
                 Registry.SetValue(uninstallKey, "URLInfoAbout", "http://www.ixriren.example");
 
 
@@ -226,12 +226,11 @@ namespace M4ClickOnceHelper
                 string helperExeFilename = Assembly.GetExecutingAssembly().ManifestModule.ScopeName;
 
                 string keyName = NativeMessageHostKey + NativeExtensionNamespace;
-                // DeleteSubKeyTree throws if the key is missing, so uninstalling twice goes to the
-                // catch block and the rest of the steps are skipped.
-                Registry.CurrentUser.DeleteSubKeyTree(keyName);
+                // A key that is already missing is skipped, so the rest of the steps still run.
+                Registry.CurrentUser.DeleteSubKeyTree(keyName, false);
 
                 string uninstallKey = WindowsUninstallKey + helperExeFilename;
-                Registry.CurrentUser.DeleteSubKeyTree(uninstallKey);
+                Registry.CurrentUser.DeleteSubKeyTree(uninstallKey, false);
 
                 System.IO.File.Delete(Path.Combine(installDir, NativeManifestName));
                 if (verbose)

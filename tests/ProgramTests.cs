@@ -59,7 +59,7 @@ namespace M4ClickOnceHelper.Tests
                 ["Publisher"] = "Ixriren",
                 ["NoModify"] = "1",
                 ["NoRepair"] = "1",
-                ["UninstallString"] = InstalledExe + " /Uninstall",
+                ["UninstallString"] = "\"" + InstalledExe + "\" /Uninstall",
                 ["URLInfoAbout"] = "http://www.ixriren.example",
             }, Values(UninstallKey));
             Assert.True(Gone(runExe));
@@ -78,16 +78,15 @@ namespace M4ClickOnceHelper.Tests
         }
 
         [Fact]
-        public void UninstallWithoutTheHostKeyRemovesNothingElse()
+        public void UninstallWithoutTheHostKeyStillRemovesTheRest()
         {
             Install();
             Directory.Delete(HostKey, true);
 
             Run(InstalledExe, new byte[0], "/Uninstall", "/Silent");
 
-            Assert.True(Directory.Exists(UninstallKey));
-            Assert.True(File.Exists(Manifest));
-            Assert.True(File.Exists(InstalledExe));
+            Assert.False(Directory.Exists(UninstallKey));
+            Assert.True(Gone(InstallDir));
         }
 
         [Fact]
